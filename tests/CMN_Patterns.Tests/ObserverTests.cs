@@ -59,6 +59,13 @@ namespace CMN_Patterns.Tests
             return new Probe(name, m_log);
         }
 
+        private Probe AttachProbe(string name)
+        {
+            Probe probe = NewProbe(name);
+            m_subject.Attach(probe);
+            return probe;
+        }
+
         /// <summary>
         /// Notifies with the code and returns what the observers logged for it alone.
         /// </summary>
@@ -93,10 +100,8 @@ namespace CMN_Patterns.Tests
         [Fact]
         public void DetachedObserversAreSkipped()
         {
-            Probe a = NewProbe("A");
-            Probe b = NewProbe("B");
-            m_subject.Attach(a);
-            m_subject.Attach(b);
+            Probe a = AttachProbe("A");
+            Probe b = AttachProbe("B");
 
             m_subject.Detach(a);
             m_subject.Detach(a);
@@ -112,11 +117,9 @@ namespace CMN_Patterns.Tests
         public void ChangesDuringNotifyApplyWhenItEnds()
         {
             // The case worked through over CheckObservers: [A, B], detach A, attach A and C at the head.
-            Probe a = NewProbe("A");
-            Probe b = NewProbe("B");
+            Probe a = AttachProbe("A");
+            AttachProbe("B");
             Probe c = NewProbe("C");
-            m_subject.Attach(a);
-            m_subject.Attach(b);
             a.m_onUpdate = code =>
             {
                 m_subject.Detach(a);
@@ -132,11 +135,9 @@ namespace CMN_Patterns.Tests
         [Fact]
         public void LeaversGetTheCurrentMessageAndNestedNotifyKeepsTheList()
         {
-            Probe a = NewProbe("A");
-            Probe b = NewProbe("B");
+            Probe a = AttachProbe("A");
+            Probe b = AttachProbe("B");
             Probe d = NewProbe("D");
-            m_subject.Attach(a);
-            m_subject.Attach(b);
             a.m_onUpdate = code =>
             {
                 if(code == 1)
@@ -161,8 +162,8 @@ namespace CMN_Patterns.Tests
         [Fact]
         public void HooksTraceEachNotificationAndUpdate()
         {
-            m_subject.Attach(NewProbe("A"));
-            m_subject.Attach(NewProbe("B"));
+            AttachProbe("A");
+            AttachProbe("B");
             try
             {
                 Subject.OnNotifyBegin = (subject, code) => m_log.Add("begin" + code + (subject == m_subject));
@@ -187,7 +188,7 @@ namespace CMN_Patterns.Tests
         public void AllowNotifySilencesEverySubject()
         {
             Subject other = new Subject();
-            m_subject.Attach(NewProbe("A"));
+            AttachProbe("A");
             other.Attach(NewProbe("B"));
             try
             {
