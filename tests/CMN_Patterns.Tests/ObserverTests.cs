@@ -101,7 +101,7 @@ namespace CMN_Patterns.Tests
         public void DetachedObserversAreSkipped()
         {
             Probe a = AttachProbe("A");
-            Probe b = AttachProbe("B");
+            AttachProbe("B");
 
             m_subject.Detach(a);
             m_subject.Detach(a);
