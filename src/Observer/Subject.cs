@@ -401,82 +401,88 @@ namespace CMN_Patterns.Observer
 
             Interlocked.Increment(ref m_nNotifyNumber);
 
-            lock(m_LstObserver)
+            try
             {
-                if(Interlocked.Read(ref m_nNotifyNumber) == 1)
+                lock(m_LstObserver)
                 {
-                    CheckObservers();
-                }
-
-                if(OnNotifyBegin != null)
-                {
-                    OnNotifyBegin(this, nMsgNotify);
-                }
-
-                // Observers queued to join during this loop are not in m_LstObserver yet; the
-                // second pass below reaches them.
-                int nSize = m_LstObserver.Count;
-                IObserver observer;
-                for(int nIndex = 0; nIndex < nSize; nIndex++)
-                {
-                    observer = m_LstObserver[nIndex];
-                    if(OnUpdateBegin != null)
+                    if(Interlocked.Read(ref m_nNotifyNumber) == 1)
                     {
-                        OnUpdateBegin(observer, nMsgNotify, parameter);
+                        CheckObservers();
                     }
 
-                    observer.Update(this, nMsgNotify, parameter);
-
-                    if(OnUpdateCompleted != null)
+                    if(OnNotifyBegin != null)
                     {
-                        OnUpdateCompleted(observer, nMsgNotify, parameter);
+                        OnNotifyBegin(this, nMsgNotify);
                     }
-                }
 
-                // Second pass: observers queued to join during this notification also receive the
-                // current message, unless they are already members. They stay queued, and the
-                // closing CheckObservers adds them.
-                lock(m_ObjSync)
-                {
-                    int nAttachCount = m_LstObserverAttach.Count;
-                    if(nAttachCount > 0)
+                    // Observers queued to join during this loop are not in m_LstObserver yet; the
+                    // second pass below reaches them.
+                    int nSize = m_LstObserver.Count;
+                    IObserver observer;
+                    for(int nIndex = 0; nIndex < nSize; nIndex++)
                     {
-                        ObserverAttach observerAttach;
-                        for(int nIndex = 0; nIndex < nAttachCount; nIndex++)
+                        observer = m_LstObserver[nIndex];
+                        if(OnUpdateBegin != null)
                         {
-                            observerAttach = m_LstObserverAttach[nIndex];
-                            if(m_LstObserver.Contains(observerAttach.Observer) == false)
+                            OnUpdateBegin(observer, nMsgNotify, parameter);
+                        }
+
+                        observer.Update(this, nMsgNotify, parameter);
+
+                        if(OnUpdateCompleted != null)
+                        {
+                            OnUpdateCompleted(observer, nMsgNotify, parameter);
+                        }
+                    }
+
+                    // Second pass: observers queued to join during this notification also receive the
+                    // current message, unless they are already members. They stay queued, and the
+                    // closing CheckObservers adds them.
+                    lock(m_ObjSync)
+                    {
+                        int nAttachCount = m_LstObserverAttach.Count;
+                        if(nAttachCount > 0)
+                        {
+                            ObserverAttach observerAttach;
+                            for(int nIndex = 0; nIndex < nAttachCount; nIndex++)
                             {
-                                if(OnUpdateBegin != null)
+                                observerAttach = m_LstObserverAttach[nIndex];
+                                if(m_LstObserver.Contains(observerAttach.Observer) == false)
                                 {
-                                    OnUpdateBegin(observerAttach.Observer, nMsgNotify, parameter);
-                                }
+                                    if(OnUpdateBegin != null)
+                                    {
+                                        OnUpdateBegin(observerAttach.Observer, nMsgNotify, parameter);
+                                    }
 
-                                observerAttach.Observer.Update(this, nMsgNotify, parameter);
+                                    observerAttach.Observer.Update(this, nMsgNotify, parameter);
 
-                                if(OnUpdateCompleted != null)
-                                {
-                                    OnUpdateCompleted(observerAttach.Observer, nMsgNotify, parameter);
+                                    if(OnUpdateCompleted != null)
+                                    {
+                                        OnUpdateCompleted(observerAttach.Observer, nMsgNotify, parameter);
+                                    }
                                 }
                             }
                         }
                     }
-                }
 
-                if(OnNotifyCompleted != null)
-                {
-                    OnNotifyCompleted(this, nMsgNotify);
-                }
+                    if(OnNotifyCompleted != null)
+                    {
+                        OnNotifyCompleted(this, nMsgNotify);
+                    }
 
-                // Flushing here makes joins and leaves requested during the loop take effect
-                // before the next notification.
-                if(Interlocked.Read(ref m_nNotifyNumber) == 1)
-                {
-                    CheckObservers();
+                    // Flushing here makes joins and leaves requested during the loop take effect
+                    // before the next notification.
+                    if(Interlocked.Read(ref m_nNotifyNumber) == 1)
+                    {
+                        CheckObservers();
+                    }
                 }
             }
-
-            Interlocked.Decrement(ref m_nNotifyNumber);
+            finally
+            {
+                // An Update that throws must not leave the subject counted as notifying.
+                Interlocked.Decrement(ref m_nNotifyNumber);
+            }
         }
         
         /// <summary>

@@ -160,6 +160,18 @@ namespace CMN_Patterns.Tests
         }
 
         [Fact]
+        public void AThrowingUpdateLeavesTheSubjectFreeToChange()
+        {
+            Probe a = AttachProbe("A");
+            a.m_onUpdate = code => { throw new InvalidOperationException(); };
+            Assert.Throws<InvalidOperationException>(() => m_subject.Notify(1));
+
+            m_subject.Detach(a);
+            AttachProbe("B");
+            Assert.Equal(new[] { "B2" }, Deliver(2));
+        }
+
+        [Fact]
         public void HooksTraceEachNotificationAndUpdate()
         {
             AttachProbe("A");
