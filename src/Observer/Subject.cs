@@ -486,14 +486,17 @@ namespace CMN_Patterns.Observer
         }
         
         /// <summary>
-        /// Reads m_LstObserver without the lock and ignores queued joins and leaves. It returns
-        /// true only when the list holds exactly this one observer.
+        /// Ignores queued joins and leaves. It returns true only when the list holds exactly this
+        /// one observer.
         /// </summary>
         public bool CheckOnlyOneObserver(IObserver observerCheck)
         {
-            if(m_LstObserver.Count == 1 && m_LstObserver[0] == observerCheck)
+            lock(m_LstObserver)
             {
-                return true;
+                if(m_LstObserver.Count == 1 && m_LstObserver[0] == observerCheck)
+                {
+                    return true;
+                }
             }
 
             return false;
@@ -505,11 +508,14 @@ namespace CMN_Patterns.Observer
         /// </summary>
         public bool CheckObserver(IObserver observerCheck)
         {
-            foreach(IObserver observer in m_LstObserver)
+            lock(m_LstObserver)
             {
-                if(observer == observerCheck)
+                foreach(IObserver observer in m_LstObserver)
                 {
-                    return true;
+                    if(observer == observerCheck)
+                    {
+                        return true;
+                    }
                 }
             }
 

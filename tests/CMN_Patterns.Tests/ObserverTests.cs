@@ -172,6 +172,38 @@ namespace CMN_Patterns.Tests
         }
 
         [Fact]
+        public void CheckObserverWithstandsChangesFromAnotherThread()
+        {
+            Probe a = AttachProbe("A");
+            for(int nIndex = 0; nIndex < 100; nIndex++)
+            {
+                AttachProbe("B" + nIndex);
+            }
+            bool bStop = false;
+            System.Threading.Thread thread = new System.Threading.Thread(() =>
+            {
+                while(!bStop)
+                {
+                    m_subject.Detach(a);
+                    m_subject.Attach(a);
+                }
+            });
+            thread.Start();
+            try
+            {
+                for(int nIndex = 0; nIndex < 20000; nIndex++)
+                {
+                    m_subject.CheckObserver(NewProbe("C"));
+                }
+            }
+            finally
+            {
+                bStop = true;
+                thread.Join();
+            }
+        }
+
+        [Fact]
         public void HooksTraceEachNotificationAndUpdate()
         {
             AttachProbe("A");
